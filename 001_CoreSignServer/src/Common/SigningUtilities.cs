@@ -21,12 +21,12 @@ namespace Core.SignServer.Common
     }
     public class Utils
     {
-        public static readonly string SignatureID;
-        public static readonly string ManifestHashAlgorithmSha1;
-        public static readonly string ManifestHashAlgorithmSha256;
-        public static readonly string OfficeObjectID;
-        public static readonly string RT_OfficeDocument;
-        internal static readonly string PackageUri;
+        public static readonly string SignatureID = "idPackageSignature";
+        public static readonly string ManifestHashAlgorithmSha1 = "http://www.w3.org/2000/09/xmldsig#sha1";
+        public static readonly string ManifestHashAlgorithmSha256 = "http://www.w3.org/2001/04/xmlenc#sha256";
+        public static readonly string OfficeObjectID = "idOfficeObject";
+        public static readonly string RT_OfficeDocument = "http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument";
+        internal static readonly string PackageUri = "#";
 
 
         /// <summary>
@@ -70,7 +70,6 @@ namespace Core.SignServer.Common
                 xml.LoadXml(String.Format(xmlOrg.OuterXml, signatureID, manifestHashAlgorithm, signPlaceId));
 
             var dataObject = new DataObject();
-            System.IO.File.WriteAllText("c:\\Logs\\TESTXADES.XML", xml.InnerXml);
             dataObject.LoadXml(xml.DocumentElement);
             // The id is set after loading so it replaces any id taken from the template root.
             dataObject.Id = OfficeObjectID;

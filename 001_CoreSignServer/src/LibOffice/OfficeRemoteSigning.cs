@@ -55,7 +55,6 @@ namespace Core.SignServer.LibOffice
                     signatureManager.HashAlgorithm = Utils.ManifestHashAlgorithmSha256;
                 }
                 DataObject dataObject = Utils.CreateOfficeObject(signatureID, alg, signPlaceId, pathXml);
-                File.WriteAllText(@"C:\DATA\a.json", Newtonsoft.Json.JsonConvert.SerializeObject(dataObject));
                 // The reference points at the Office object by its fixed ID, so that object is
                 // covered by the signature.
                 Reference reference = new Reference("#" + Utils.OfficeObjectID);

@@ -13,7 +13,7 @@ namespace Core.SignServer.LibOffice
         /// Signs the package in place at filePath; returns true on success and otherwise lets the
         /// exception escape, so false is never returned.
         /// </summary>
-        public static bool SignFile(string filePath, X509Certificate2 Cert, string signPlaceId = null, string digestAlg = "")
+        public static bool SignFile(string filePath, X509Certificate2 Cert, string signPlaceId = null, string digestAlg = "", string pathXml = "")
         {
             bool retVal = false;
             System.IO.Packaging.Package officeDocumentPackage = null;
@@ -51,7 +51,7 @@ namespace Core.SignServer.LibOffice
 
                 // The object id set inside CreateOfficeObject must match the fragment in the
                 // reference below, or the reference points at nothing.
-                var officeObject = Utils.CreateOfficeObject(signatureID, hashAlgorithm, signPlaceId, "");
+                var officeObject = Utils.CreateOfficeObject(signatureID, hashAlgorithm, signPlaceId, pathXml);
 
                 //Create reference object for package
                 var packageObject = new System.Security.Cryptography.Xml.Reference(Utils.PackageUri + Utils.OfficeObjectID);

@@ -164,7 +164,7 @@ namespace Core.SignServer.LibPdf
             obj.RandomID = key;
             // The outside signer gets the signed-attributes bytes, while the raw document digest
             // is kept separately in key.json.
-            obj.HashValue = Convert.ToBase64String(hashObj["signedAttributes"]);
+            obj.HashValue = Convert.ToBase64String(hashObj["hash"]);
             obj.HashAlgorithm = hAlgName;
 
             try
@@ -172,7 +172,7 @@ namespace Core.SignServer.LibPdf
                 string savedfile = TempFilePath(key, ".json");
                 var savedInfo = new SavedInfo()
                 {
-                    base64Hash = Convert.ToBase64String(hashObj["digest"]),
+                    base64Hash = Convert.ToBase64String(hashObj["plainHash"]),
                     base64Cert = base64Cert,
                     signDateString = signDate.ToString("yyyyMMddHHmmss"),
                     hashAlgorithmName = hAlgName,

@@ -1,0 +1,116 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.IO.Packaging;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Cryptography.Xml;
+using System.Text;
+using System.Xml;
+using Core.SignServer.Common;
+using Core.SignServer.LibOffice;
+using Xunit;
+
+namespace Core.SignServer.Tests
+{
+    public class OfficeSigningTests
+    {
+        private static readonly X509Certificate2 Cert = TestCertificates.Create();
+        private const string Template = "SelviTo.sig";
+
+        /// <summary>A minimal .docx: [Content_Types].xml, _rels/.rels and word/document.xml.</summary>
+        public static string MakeDocx()
+        {
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".docx");
+            using (Package package = Package.Open(path, FileMode.Create))
+            {
+                PackagePart document = package.CreatePart(new Uri("/word/document.xml", UriKind.Relative),
+                    "application/vnd.openxmlformats-officedocument.wordprocessingml.document.main+xml");
+                byte[] xml = Encoding.UTF8.GetBytes("<w:document xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"><w:body><w:p><w:r><w:t>Hello</w:t></w:r></w:p></w:body></w:document>");
+                using (Stream stream = document.GetStream()) stream.Write(xml, 0, xml.Length);
+                package.CreateRelationship(document.Uri, TargetMode.Internal, Utils.RT_OfficeDocument);
+            }
+            return path;
+        }
+
+        /// <summary>Checks every Manifest digest against the zip's own bytes and the SignatureValue with the embedded certificate.</summary>
+        public static void VerifyDocx(string path)
+        {
+            using (ZipArchive zip = ZipFile.OpenRead(path))
+            {
+                Func<string, byte[]> entry = name => { var ms = new MemoryStream(); zip.GetEntry(name.TrimStart('/')).Open().CopyTo(ms); return ms.ToArray(); };
+                string origin = zip.Entries.Single(e => e.FullName.EndsWith("origin.sigs")).FullName;
+                var originRels = new XmlDocument();
+                originRels.Load(new MemoryStream(entry("_xmlsignatures/_rels/origin.sigs.rels")));
+                var doc = new XmlDocument { PreserveWhitespace = true };
+                doc.Load(new MemoryStream(entry("_xmlsignatures/" + originRels.DocumentElement["Relationship"].GetAttribute("Target").Split('/').Last())));
+                Assert.Contains("origin.sigs", Encoding.UTF8.GetString(entry("_rels/.rels")));
+                Assert.Equal("_xmlsignatures/origin.sigs", origin);
+
+                var ns = new XmlNamespaceManager(doc.NameTable);
+                ns.AddNamespace("ds", SignedXml.XmlDsigNamespaceUrl);
+                XmlNodeList references = doc.SelectNodes("//ds:Manifest/ds:Reference", ns);
+                Assert.Equal(2, references.Count);
+                foreach (XmlElement reference in references)
+                {
+                    byte[] data = entry(reference.GetAttribute("URI").Split('?')[0]);
+                    string[] ids = reference.SelectNodes(".//*[local-name()='RelationshipReference']/@SourceId").Cast<XmlNode>().Select(n => n.Value).ToArray();
+                    if (ids.Length > 0)
+                    {
+                        var rels = new XmlDocument();
+                        rels.Load(new MemoryStream(data));
+                        var kept = rels.DocumentElement.ChildNodes.OfType<XmlElement>().Where(r => ids.Contains(r.GetAttribute("Id"))).OrderBy(r => r.GetAttribute("Id"), StringComparer.Ordinal).ToList();
+                        rels.DocumentElement.RemoveAll();
+                        kept.ForEach(r => { if (!r.HasAttribute("TargetMode")) r.SetAttribute("TargetMode", "Internal"); rels.DocumentElement.AppendChild(r); });
+                        var c14n = new XmlDsigC14NTransform();
+                        c14n.LoadInput(rels);
+                        data = ((MemoryStream)c14n.GetOutput(typeof(Stream))).ToArray();
+                    }
+                    Assert.Equal(reference["DigestValue", SignedXml.XmlDsigNamespaceUrl].InnerText, Convert.ToBase64String(SHA256.Create().ComputeHash(data)));
+                }
+
+                var signedXml = new SignedXml(doc);
+                signedXml.LoadXml(doc.DocumentElement);
+                var embedded = new X509Certificate2(Convert.FromBase64String(doc.GetElementsByTagName("X509Certificate", SignedXml.XmlDsigNamespaceUrl)[0].InnerText));
+                Assert.Equal(Cert.Thumbprint, embedded.Thumbprint);
+                Assert.True(signedXml.CheckSignature(embedded, true));
+            }
+        }
+
+        [Fact]
+        public void OnePass_SignsPackage()
+        {
+            string path = MakeDocx();
+            Assert.True(OfficeServerSigning.SignFile(path, Cert, null, "", Template));
+            VerifyDocx(path);
+        }
+
+        [Fact]
+        public void TwoStep_OutsideSignatureIsWritten()
+        {
+            string path = MakeDocx();
+            string certBase64 = Convert.ToBase64String(Cert.RawData);
+            HashObject hashObject = OfficeRemoteSigning.HashFile(certBase64, path, null, Template, "SHA256");
+            byte[] signature = ((RSACryptoServiceProvider)Cert.PrivateKey).SignHash(Convert.FromBase64String(hashObject.HashValue), CryptoConfig.MapNameToOID("SHA256"));
+            Assert.True(OfficeRemoteSigning.SignFile(hashObject, certBase64, Convert.ToBase64String(signature), "SHA256"));
+            VerifyDocx(path);
+        }
+
+        [Fact]
+        public void ErrorPaths()
+        {
+            string certBase64 = Convert.ToBase64String(Cert.RawData);
+            string path = MakeDocx();
+            HashObject hashObject = OfficeRemoteSigning.HashFile(certBase64, path, null, Template, "SHA256");
+            Assert.Equal("Can't verify sig&hash ", Assert.Throws<Exception>(() =>
+                OfficeRemoteSigning.SignFile(hashObject, certBase64, Convert.ToBase64String(new byte[256]), "SHA256")).Message);
+
+            byte[] hash = SHA256.Create().ComputeHash(new byte[1]);
+            string signature = Convert.ToBase64String(((RSACryptoServiceProvider)Cert.PrivateKey).SignHash(hash, CryptoConfig.MapNameToOID("SHA256")));
+            var uncached = new HashObject(Convert.ToBase64String(hash), MakeDocx());
+            Assert.StartsWith("Can't load the cached file!", Assert.Throws<Exception>(() =>
+                OfficeRemoteSigning.SignFile(uncached, certBase64, signature, "SHA256")).Message);
+        }
+    }
+}
