@@ -1018,7 +1018,7 @@ namespace softoken_signing
                                 X509Certificate[] signerCerts = new X509Certificate[] { cert };
 
                                 certBase64 = credentialInfoResult.cert.certificates[0];
-                                X509Certificate2 x509Cer = new X509Certificate2(Encoding.UTF8.GetBytes(certBase64));
+                                X509Certificate2 x509Cer = new X509Certificate2(Convert.FromBase64String(certBase64));
                                 string timeSigning = DateTime.Now.ToUniversalTime().ToString("yyyyMMddHHmmss");
                                 byte[] hashBytes = null;
                                 string docLink = null;
@@ -1370,7 +1370,7 @@ namespace softoken_signing
 
                                             File.WriteAllBytes(strDocPhamLuat, Convert.FromBase64String(item.NoiDungFile));
 
-                                            HashObject hashObj = OfficeRemoteSigning.HashFile(certCloudCa, strDocPhamLuat, null, progSignOffice, CONST.HASH_ALGORITHM_SHA256);
+                                            HashObject hashObj = OfficeRemoteSigning.HashFile(certCloudCa, strDocPhamLuat, null, signOffice, CONST.HASH_ALGORITHM_SHA256);
                                             if (hashObj != null && hashObj.HashValue != null)
                                             {
                                                 document.document_id = docId;
