@@ -19,21 +19,6 @@ namespace Core.SignServer.Tests
         private static readonly X509Certificate2 Cert = TestCertificates.Create();
         private const string Template = "SelviTo.sig";
 
-        /// <summary>A minimal .docx: [Content_Types].xml, _rels/.rels and word/document.xml.</summary>
-        public static string MakeDocx()
-        {
-            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".docx");
-            using (Package package = Package.Open(path, FileMode.Create))
-            {
-                PackagePart document = package.CreatePart(new Uri("/word/document.xml", UriKind.Relative),
-                    "application/vnd.openxmlformats-officedocument.wordprocessingml.document.main+xml");
-                byte[] xml = Encoding.UTF8.GetBytes("<w:document xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"><w:body><w:p><w:r><w:t>Hello</w:t></w:r></w:p></w:body></w:document>");
-                using (Stream stream = document.GetStream()) stream.Write(xml, 0, xml.Length);
-                package.CreateRelationship(document.Uri, TargetMode.Internal, Utils.RT_OfficeDocument);
-            }
-            return path;
-        }
-
         /// <summary>Checks every Manifest digest against the zip's own bytes and the SignatureValue with the embedded certificate.</summary>
         public static void VerifyDocx(string path)
         {
@@ -81,7 +66,7 @@ namespace Core.SignServer.Tests
         [Fact]
         public void OnePass_SignsPackage()
         {
-            string path = MakeDocx();
+            string path = TestFiles.MakeDocx();
             Assert.True(OfficeServerSigning.SignFile(path, Cert, null, "", Template));
             VerifyDocx(path);
         }
@@ -89,7 +74,7 @@ namespace Core.SignServer.Tests
         [Fact]
         public void TwoStep_OutsideSignatureIsWritten()
         {
-            string path = MakeDocx();
+            string path = TestFiles.MakeDocx();
             string certBase64 = Convert.ToBase64String(Cert.RawData);
             HashObject hashObject = OfficeRemoteSigning.HashFile(certBase64, path, null, Template, "SHA256");
             byte[] signature = ((RSACryptoServiceProvider)Cert.PrivateKey).SignHash(Convert.FromBase64String(hashObject.HashValue), CryptoConfig.MapNameToOID("SHA256"));
@@ -101,14 +86,14 @@ namespace Core.SignServer.Tests
         public void ErrorPaths()
         {
             string certBase64 = Convert.ToBase64String(Cert.RawData);
-            string path = MakeDocx();
+            string path = TestFiles.MakeDocx();
             HashObject hashObject = OfficeRemoteSigning.HashFile(certBase64, path, null, Template, "SHA256");
             Assert.Equal("Can't verify sig&hash ", Assert.Throws<Exception>(() =>
                 OfficeRemoteSigning.SignFile(hashObject, certBase64, Convert.ToBase64String(new byte[256]), "SHA256")).Message);
 
             byte[] hash = SHA256.Create().ComputeHash(new byte[1]);
             string signature = Convert.ToBase64String(((RSACryptoServiceProvider)Cert.PrivateKey).SignHash(hash, CryptoConfig.MapNameToOID("SHA256")));
-            var uncached = new HashObject(Convert.ToBase64String(hash), MakeDocx());
+            var uncached = new HashObject(Convert.ToBase64String(hash), TestFiles.MakeDocx());
             Assert.StartsWith("Can't load the cached file!", Assert.Throws<Exception>(() =>
                 OfficeRemoteSigning.SignFile(uncached, certBase64, signature, "SHA256")).Message);
         }

@@ -4,6 +4,7 @@ using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Asn1.Pkcs;
 using Org.BouncyCastle.Pkcs;
@@ -19,7 +20,15 @@ namespace Core.SignServer.Tests
         {
             var generator = new RsaKeyPairGenerator();
             generator.Init(new KeyGenerationParameters(new SecureRandom(), 2048));
-            AsymmetricCipherKeyPair keys = generator.GenerateKeyPair();
+            AsymmetricCipherKeyPair keys;
+            RsaPrivateCrtKeyParameters key;
+            // Mono finds no private key when a private parameter is shorter than its full length.
+            do
+            {
+                keys = generator.GenerateKeyPair();
+                key = (RsaPrivateCrtKeyParameters)keys.Private;
+            }
+            while (key.Exponent.BitLength <= 2040 || key.DP.BitLength <= 1016 || key.DQ.BitLength <= 1016 || key.QInv.BitLength <= 1016);
             var builder = new X509V3CertificateGenerator();
             var name = new X509Name("CN=Test Signer");
             builder.SetSerialNumber(BigInteger.ValueOf(DateTime.Now.Ticks));
