@@ -20,7 +20,7 @@ namespace Core.SignServer.Tests
         private const string Template = "SelviTo.sig";
 
         /// <summary>Checks every Manifest digest against the zip's own bytes and the SignatureValue with the embedded certificate.</summary>
-        public static void VerifyDocx(string path)
+        private static void VerifyDocx(string path)
         {
             using (ZipArchive zip = ZipFile.OpenRead(path))
             {
