@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
 using Core.SignServer.Tests;
 using Newtonsoft.Json.Linq;
@@ -29,8 +30,14 @@ namespace SoftokenSigning.Tests
             return JObject.Parse((string)reply["data"][0]);
         }
 
-        private static string NewestDossier(string pattern) =>
-            new DirectoryInfo(Bin).GetFiles(pattern, SearchOption.AllDirectories).OrderBy(f => f.LastWriteTimeUtc).Last().FullName;
+        /// <summary>The newest saved dossier verifies, and so does the PDF inside it, signed on its last page.</summary>
+        private static void VerifySavedDossier(string pattern, X509Certificate2 cert)
+        {
+            string dossier = File.ReadAllText(new DirectoryInfo(Bin).GetFiles(pattern, SearchOption.AllDirectories).OrderBy(f => f.LastWriteTimeUtc).Last().FullName);
+            Assert.True(SoftokenSigningTests.VerifyXml(dossier, cert));
+            string pdf = Regex.Match(dossier, @"<LoaiFile>pdf</LoaiFile>.*?<NoiDungFile>(.*?)</NoiDungFile>").Groups[1].Value;
+            Assert.Equal(4, TestFiles.VerifySignedPdf(cert, Convert.FromBase64String(pdf)));
+        }
 
         [Fact]
         public void XmlPdfDocx_DossierIsSignedAndSent()
@@ -43,10 +50,7 @@ namespace SoftokenSigning.Tests
             Assert.Equal(3, (int)receipt["SoFile"]);
             Assert.True((bool)receipt["ChuKyHopLe"]);
             Assert.Equal("GUI_TOKHAI_BH", (string)receipt["MaThongDiep"]);
-            string dossier = File.ReadAllText(NewestDossier("KYTKHSCNA_*.xml"));
-            Assert.True(SoftokenSigningTests.VerifyXml(dossier, programs.Cert));
-            string pdf = Regex.Match(dossier, @"<LoaiFile>pdf</LoaiFile>.*?<NoiDungFile>(.*?)</NoiDungFile>").Groups[1].Value;
-            Assert.Equal(4, TestFiles.VerifySignedPdf(programs.Cert, Convert.FromBase64String(pdf)));
+            VerifySavedDossier("KYTKHSCNA_*.xml", programs.Cert);
         }
 
         [Fact]
@@ -89,10 +93,7 @@ namespace SoftokenSigning.Tests
             }));
             Assert.Equal(3, (int)receipt["SoFile"]);
             Assert.True((bool)receipt["ChuKyHopLe"]);
-            string dossier = File.ReadAllText(NewestDossier("*_HoSo.xml"));
-            Assert.True(SoftokenSigningTests.VerifyXml(dossier, programs.CloudCert));
-            string pdf = Regex.Match(dossier, @"<LoaiFile>pdf</LoaiFile>.*?<NoiDungFile>(.*?)</NoiDungFile>").Groups[1].Value;
-            Assert.Equal(4, TestFiles.VerifySignedPdf(programs.CloudCert, Convert.FromBase64String(pdf)));
+            VerifySavedDossier("*_HoSo.xml", programs.CloudCert);
         }
 
         [Fact]
