@@ -58,8 +58,7 @@ namespace Core.SignServer.Tests
             Assert.Equal(0, r[0]);
             Assert.Equal(pdf.Length, r[2] + r[3]);
             byte[] covered = pdf.Take((int)r[1]).Concat(pdf.Skip((int)r[2]).Take((int)r[3])).ToArray();
-            string hex = text.Substring((int)r[1] + 1, (int)(r[2] - r[1] - 2)).TrimEnd('0');
-            if (hex.Length % 2 == 1) hex += "0";
+            string hex = text.Substring((int)r[1] + 1, (int)(r[2] - r[1] - 2));
             byte[] contents = Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(i * 2, 2), 16)).ToArray();
             var cms = new CmsSignedData(new CmsProcessableByteArray(covered), contents);
             SignerInformation signer = cms.GetSignerInfos().GetSigners().Cast<SignerInformation>().Single();

@@ -14,8 +14,8 @@ using Xunit;
 namespace SoftokenSigning.Tests
 {
     /// <summary>
-    /// The built programs in bin/, a test token in a certificate store of the tests' own, and the
-    /// service stand-ins serving a folder of test documents.
+    /// The built programs in bin/, one Xvfb display for them all, a test token in a certificate store
+    /// of the tests' own, and the service stand-ins serving a folder of test documents.
     /// </summary>
     public class ProgramFixture : IDisposable
     {
@@ -27,10 +27,14 @@ namespace SoftokenSigning.Tests
         public readonly string CertBase64;
         public readonly X509Certificate2 Cert;
         public readonly X509Certificate2 CloudCert;
+        private readonly string display;
+        private readonly Process xvfb;
         private readonly Process services;
 
         public ProgramFixture()
         {
+            xvfb = Start("Xvfb", "-displayfd 1 -noreset -nolisten tcp -screen 0 1024x768x24", null);
+            display = ":" + xvfb.StandardOutput.ReadLine();
             string script = Path.Combine(Root, "stubs", "make-test-token.sh");
             CertBase64 = Start("bash", $"\"{script}\" \"{NewFolder()}\"", null).StandardOutput.ReadToEnd().Trim();
             Cert = new X509Certificate2(Convert.FromBase64String(CertBase64));
@@ -58,14 +62,18 @@ namespace SoftokenSigning.Tests
             };
             info.EnvironmentVariables["XDG_CONFIG_HOME"] = storeHome ?? StoreHome;
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            if (display != null)
+            {
+                info.EnvironmentVariables["DISPLAY"] = display;
+            }
             return Process.Start(info);
         }
 
-        /// <summary>Runs softoken_signing.exe under Xvfb with the request as its one base64 argument; returns the reply.</summary>
+        /// <summary>Runs softoken_signing.exe on the display with the request as its one base64 argument; returns the reply.</summary>
         public JObject Sign(object request)
         {
             string argument = Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(request)));
-            Process process = Start("xvfb-run", "-a mono softoken_signing.exe " + argument, null);
+            Process process = Start("mono", "softoken_signing.exe " + argument, null);
             string reply = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
             return JObject.Parse(reply);
@@ -84,6 +92,7 @@ namespace SoftokenSigning.Tests
         public void Dispose()
         {
             services.Kill();
+            xvfb.Kill();
         }
 
         private static string NewFolder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;

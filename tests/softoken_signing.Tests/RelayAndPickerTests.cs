@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
-using System.Threading;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -23,7 +22,7 @@ namespace SoftokenSigning.Tests
         [Fact]
         public void Relay_FramedRequest_GetsFramedReply()
         {
-            Process relay = programs.Start("xvfb-run", "-a mono invoice_softoken_sign.exe", null);
+            Process relay = programs.Start("mono", "invoice_softoken_sign.exe", null);
             byte[] request = Encoding.UTF8.GetBytes(VersionRequest);
             Stream stdin = relay.StandardInput.BaseStream;
             stdin.Write(BitConverter.GetBytes(request.Length), 0, 4);
@@ -41,7 +40,7 @@ namespace SoftokenSigning.Tests
         [Fact]
         public void Relay_Base64Argument_GetsBase64Reply()
         {
-            Process relay = programs.Start("xvfb-run", "-a mono invoice_softoken_sign.exe " + Convert.ToBase64String(Encoding.UTF8.GetBytes(VersionRequest)), null);
+            Process relay = programs.Start("mono", "invoice_softoken_sign.exe " + Convert.ToBase64String(Encoding.UTF8.GetBytes(VersionRequest)), null);
             string reply = Encoding.UTF8.GetString(Convert.FromBase64String(relay.StandardOutput.ReadToEnd()));
             Assert.Equal("SUCCESS", (string)JObject.Parse(reply)["result"]);
         }
@@ -49,29 +48,12 @@ namespace SoftokenSigning.Tests
         [Fact]
         public void CertificatePicker_OkOnFirstCertificate_RepliesItsSerial()
         {
-            Process xvfb = Process.Start(new ProcessStartInfo("Xvfb", ":87 -screen 0 1024x768x24") { UseShellExecute = false });
-            try
-            {
-                Thread.Sleep(1000);
-                var info = new ProcessStartInfo("mono", "softoken_signing.exe " + Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"action\":\"getCertSerial\",\"nonce\":\"p1\"}")))
-                {
-                    UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = ProgramFixture.Bin,
-                };
-                info.EnvironmentVariables["DISPLAY"] = ":87";
-                info.EnvironmentVariables["XDG_CONFIG_HOME"] = programs.StoreHome;
-                Process signing = Process.Start(info);
-                var press = new ProcessStartInfo("bash", "-c \"xdotool windowfocus $(timeout 30 xdotool search --sync --name 'Via Token' | head -1) key Return\"") { UseShellExecute = false };
-                press.EnvironmentVariables["DISPLAY"] = ":87";
-                Process.Start(press).WaitForExit();
-                JObject reply = JObject.Parse(signing.StandardOutput.ReadToEnd());
-                Assert.Equal("SUCCESS", (string)reply["result"]);
-                Assert.Equal(programs.Cert.SerialNumber, (string)reply["certSerial"]);
-                Assert.Equal(programs.CertBase64, (string)reply["certBase64"]);
-            }
-            finally
-            {
-                xvfb.Kill();
-            }
+            Process signing = programs.Start("mono", "softoken_signing.exe " + Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"action\":\"getCertSerial\",\"nonce\":\"p1\"}")), null);
+            programs.Start("bash", "-c \"xdotool windowfocus $(timeout 30 xdotool search --sync --name 'Via Token' | head -1) key Return\"", null).WaitForExit();
+            JObject reply = JObject.Parse(signing.StandardOutput.ReadToEnd());
+            Assert.Equal("SUCCESS", (string)reply["result"]);
+            Assert.Equal(programs.Cert.SerialNumber, (string)reply["certSerial"]);
+            Assert.Equal(programs.CertBase64, (string)reply["certBase64"]);
         }
     }
 }
