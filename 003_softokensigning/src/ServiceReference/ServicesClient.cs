@@ -1,4 +1,5 @@
 using System.ServiceModel;
+using System.Threading;
 
 namespace softoken_signing.ServiceReference
 {
@@ -13,9 +14,23 @@ namespace softoken_signing.ServiceReference
     /// <summary>The gateway client; its endpoint comes from App.config.</summary>
     public class ServicesClient : ClientBase<IServices>, IServices
     {
+        /// <remarks>
+        /// MainForm calls this on the UI thread and blocks it until the reply. Mono's HttpWebRequest, under WCF, goes on
+        /// with a request on the caller's SynchronizationContext; on the UI thread's that step would wait for ever, so the
+        /// call runs without one.
+        /// </remarks>
         public void Process(string type, string username, string password, string msgType, string msgCode, string msgContent, byte[] data, ref object[] RetValues)
         {
-            Channel.Process(type, username, password, msgType, msgCode, msgContent, data, ref RetValues);
+            SynchronizationContext context = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(null);
+            try
+            {
+                Channel.Process(type, username, password, msgType, msgCode, msgContent, data, ref RetValues);
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(context);
+            }
         }
     }
 }
