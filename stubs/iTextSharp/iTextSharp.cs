@@ -229,7 +229,8 @@ namespace iTextSharp.text.pdf
     public class PdfSignatureAppearance
     {
         internal readonly LP.PdfSignatureAppearance Inner;
-        internal PdfSignatureAppearance(LP.PdfSignatureAppearance inner) { Inner = inner; }
+        /// <summary>As in iTextSharp 5, the appearance draws only layers n0 and n2 (Acro6Layers is on).</summary>
+        internal PdfSignatureAppearance(LP.PdfSignatureAppearance inner) { Inner = inner; Inner.Acro6Layers = true; }
         public DateTime SignDate { get => Inner.SignDate; set => Inner.SignDate = value; }
         public string Reason { get => Inner.Reason; set => Inner.Reason = value; }
         public string Contact { get => Inner.Contact; set => Inner.Contact = value; }
