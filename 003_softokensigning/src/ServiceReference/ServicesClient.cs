@@ -15,8 +15,8 @@ namespace softoken_signing.ServiceReference
     public class ServicesClient : ClientBase<IServices>, IServices
     {
         /// <remarks>
-        /// MainForm calls this on the UI thread and blocks it until the reply. Mono's HttpWebRequest, under WCF, goes on
-        /// with a request on the caller's SynchronizationContext; on the UI thread's that step would wait for ever, so the
+        /// MainForm calls this on the UI thread and blocks it until the reply. Mono's HttpWebRequest, under WCF, may post
+        /// a step of the request to the caller's SynchronizationContext, where the blocked UI thread never runs it; so the
         /// call runs without one.
         /// </remarks>
         public void Process(string type, string username, string password, string msgType, string msgCode, string msgContent, byte[] data, ref object[] RetValues)
