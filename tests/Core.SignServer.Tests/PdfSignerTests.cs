@@ -37,17 +37,21 @@ namespace Core.SignServer.Tests
             Assert.Equal(4, TestFiles.VerifySignedPdf(Cert, File.ReadAllBytes(path)));
         }
 
-        [Fact]
-        public void TwoStep_OutsideSignatureIsInserted()
+        /// <summary>The document is hashed with the algorithm the certificate itself was signed with.</summary>
+        [Theory]
+        [InlineData("SHA256WithRSA", "SHA256")]
+        [InlineData("SHA384WithRSA", "SHA384")]
+        public void TwoStep_OutsideSignatureIsInserted(string certificateAlgorithm, string hashAlgorithm)
         {
+            X509Certificate2 cert = TestCertificates.Create(DateTime.UtcNow.AddDays(-1), DateTime.UtcNow.AddYears(1), certificateAlgorithm);
             string path = Path.GetTempFileName();
             File.WriteAllBytes(path, TestFiles.MakePdf());
-            var hashObj = PdfSigner.SignToolDefaultLocation(path, Convert.ToBase64String(Cert.RawData), "0101234567", "Company");
-            string hashAlgorithm = hashObj.HashAlgorithm;
-            byte[] signature = ((System.Security.Cryptography.RSACryptoServiceProvider)Cert.PrivateKey)
+            var hashObj = PdfSigner.SignToolDefaultLocation(path, Convert.ToBase64String(cert.RawData), "0101234567", "Company");
+            Assert.Equal(hashAlgorithm, hashObj.HashAlgorithm);
+            byte[] signature = ((System.Security.Cryptography.RSACryptoServiceProvider)cert.PrivateKey)
                 .SignHash(Convert.FromBase64String(hashObj.HashValue), System.Security.Cryptography.CryptoConfig.MapNameToOID(hashAlgorithm));
             byte[] signedPdf = PdfSigner.InsertSignature(hashObj.RandomID, signature).Content;
-            Assert.Equal(4, TestFiles.VerifySignedPdf(Cert, signedPdf));
+            Assert.Equal(4, TestFiles.VerifySignedPdf(cert, signedPdf));
             Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), hashObj.RandomID + ".ph")));
             Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), hashObj.RandomID + ".json")));
         }

@@ -16,7 +16,7 @@ namespace Core.SignServer.Tests
     /// <summary>Self-signed RSA test certificates with their private keys.</summary>
     public static class TestCertificates
     {
-        public static X509Certificate2 Create(DateTime notBefore, DateTime notAfter)
+        public static X509Certificate2 Create(DateTime notBefore, DateTime notAfter, string signatureAlgorithm = "SHA256WithRSA")
         {
             var generator = new RsaKeyPairGenerator();
             generator.Init(new KeyGenerationParameters(new SecureRandom(), 2048));
@@ -37,7 +37,7 @@ namespace Core.SignServer.Tests
             builder.SetNotBefore(notBefore);
             builder.SetNotAfter(notAfter);
             builder.SetPublicKey(keys.Public);
-            Org.BouncyCastle.X509.X509Certificate cert = builder.Generate(new Asn1SignatureFactory("SHA256WithRSA", keys.Private));
+            Org.BouncyCastle.X509.X509Certificate cert = builder.Generate(new Asn1SignatureFactory(signatureAlgorithm, keys.Private));
             // Mono reads PKCS#12 files made with the old algorithms only.
             Pkcs12Store store = new Pkcs12StoreBuilder().SetCertAlgorithm(PkcsObjectIdentifiers.PbeWithShaAnd3KeyTripleDesCbc)
                 .SetKeyAlgorithm(PkcsObjectIdentifiers.PbeWithShaAnd3KeyTripleDesCbc).Build();

@@ -41,6 +41,11 @@ namespace Core.SignServer.LibPdf
                         hashAlgoName = "SHA512";
                         HashAlgo = new SHA512Managed();
                     }
+                    else if (algo.Contains("384"))
+                    {
+                        hashAlgoName = "SHA384";
+                        HashAlgo = new SHA384Managed();
+                    }
                     else
                     {
                         hashAlgoName = "SHA1";
@@ -92,6 +97,11 @@ namespace Core.SignServer.LibPdf
                 {
                     hashAlgoName = "SHA512";
                     HashAlgo = new SHA512Managed();
+                }
+                else if (hashAlg.Contains("384"))
+                {
+                    hashAlgoName = "SHA384";
+                    HashAlgo = new SHA384Managed();
                 }
                 else
                 {
@@ -179,6 +189,9 @@ namespace Core.SignServer.LibPdf
             }
             catch (System.ArgumentException e)
             {
+                reader.Close();
+                tempStream.Close();
+
                 throw new DuplicateSignatureException(e);
             }
 
@@ -440,6 +453,8 @@ namespace Core.SignServer.LibPdf
                     return "SHA1";
                 case 32:
                     return "SHA256";
+                case 48:
+                    return "SHA384";
                 case 64:
                     return "SHA512";
                 default:

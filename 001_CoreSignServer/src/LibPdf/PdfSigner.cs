@@ -261,6 +261,7 @@ namespace Core.SignServer.LibPdf
                 // leaves them in place and the call can be retried.
                 File.Delete(tempDestPath);
                 File.Delete(savedfile);
+                File.Delete(TempFilePath(key, ".hashObj.json"));
             }
             catch (Exception exc)
             {
