@@ -19,8 +19,11 @@ namespace Core.SignServer.Tests
         private static readonly X509Certificate2 Cert = TestCertificates.Create();
         private const string Template = "SelviTo.sig";
 
-        /// <summary>Checks every Manifest digest against the zip's own bytes and the SignatureValue with the embedded certificate.</summary>
-        private static void VerifyDocx(string path)
+        /// <summary>
+        /// Checks every Manifest digest, made with the algorithm the Office object declares (SHA-256 when it
+        /// declares none), against the zip's own bytes, and the SignatureValue with the embedded certificate.
+        /// </summary>
+        private static void VerifyDocx(string path, string manifestHashAlgorithm = "")
         {
             using (ZipArchive zip = ZipFile.OpenRead(path))
             {
@@ -35,6 +38,8 @@ namespace Core.SignServer.Tests
 
                 var ns = new XmlNamespaceManager(doc.NameTable);
                 ns.AddNamespace("ds", SignedXml.XmlDsigNamespaceUrl);
+                Assert.Equal(manifestHashAlgorithm, doc.GetElementsByTagName("ManifestHashAlgorithm", "http://schemas.microsoft.com/office/2006/digsig")[0].InnerText);
+                string digestMethod = manifestHashAlgorithm == "" ? Utils.ManifestHashAlgorithmSha256 : manifestHashAlgorithm;
                 XmlNodeList references = doc.SelectNodes("//ds:Manifest/ds:Reference", ns);
                 Assert.Equal(2, references.Count);
                 foreach (XmlElement reference in references)
@@ -52,7 +57,9 @@ namespace Core.SignServer.Tests
                         c14n.LoadInput(rels);
                         data = ((MemoryStream)c14n.GetOutput(typeof(Stream))).ToArray();
                     }
-                    Assert.Equal(reference["DigestValue", SignedXml.XmlDsigNamespaceUrl].InnerText, Convert.ToBase64String(SHA256.Create().ComputeHash(data)));
+                    Assert.Equal(digestMethod, reference["DigestMethod", SignedXml.XmlDsigNamespaceUrl].GetAttribute("Algorithm"));
+                    HashAlgorithm digest = digestMethod == Utils.ManifestHashAlgorithmSha1 ? (HashAlgorithm)SHA1.Create() : SHA256.Create();
+                    Assert.Equal(reference["DigestValue", SignedXml.XmlDsigNamespaceUrl].InnerText, Convert.ToBase64String(digest.ComputeHash(data)));
                 }
 
                 var signedXml = new SignedXml(doc);
@@ -63,12 +70,14 @@ namespace Core.SignServer.Tests
             }
         }
 
-        [Fact]
-        public void OnePass_SignsPackage()
+        [Theory]
+        [InlineData("", "")]
+        [InlineData("sha-1", "http://www.w3.org/2000/09/xmldsig#sha1")]
+        public void OnePass_SignsPackage(string digestAlg, string manifestHashAlgorithm)
         {
             string path = TestFiles.MakeDocx();
-            Assert.True(OfficeServerSigning.SignFile(path, Cert, null, "", Template));
-            VerifyDocx(path);
+            Assert.True(OfficeServerSigning.SignFile(path, Cert, null, digestAlg, Template));
+            VerifyDocx(path, manifestHashAlgorithm);
         }
 
         [Fact]
@@ -76,10 +85,18 @@ namespace Core.SignServer.Tests
         {
             string path = TestFiles.MakeDocx();
             string certBase64 = Convert.ToBase64String(Cert.RawData);
-            HashObject hashObject = OfficeRemoteSigning.HashFile(certBase64, path, null, Template, "SHA256");
-            byte[] signature = ((RSACryptoServiceProvider)Cert.PrivateKey).SignHash(Convert.FromBase64String(hashObject.HashValue), CryptoConfig.MapNameToOID("SHA256"));
-            Assert.True(OfficeRemoteSigning.SignFile(hashObject, certBase64, Convert.ToBase64String(signature), "SHA256"));
+            Func<bool> signOnce = () =>
+            {
+                HashObject hashObject = OfficeRemoteSigning.HashFile(certBase64, path, null, Template, "SHA256");
+                byte[] signature = ((RSACryptoServiceProvider)Cert.PrivateKey).SignHash(Convert.FromBase64String(hashObject.HashValue), CryptoConfig.MapNameToOID("SHA256"));
+                return OfficeRemoteSigning.SignFile(hashObject, certBase64, Convert.ToBase64String(signature), "SHA256");
+            };
+            Assert.True(signOnce());
             VerifyDocx(path);
+            // A second session on the same file, while the first one's entry is still cached, signs with its own state.
+            Assert.True(signOnce());
+            using (ZipArchive zip = ZipFile.OpenRead(path))
+                Assert.Equal(2, zip.Entries.Count(e => e.FullName.StartsWith("_xmlsignatures/sig")));
         }
 
         [Fact]

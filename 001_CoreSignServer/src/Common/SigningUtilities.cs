@@ -14,9 +14,15 @@ namespace Core.SignServer.Common
 
         public void SaveToDisk(string path) {
             FileStream writer = new FileStream(path, FileMode.Create);
-            writer.Write(this.Content, 0, this.Content.Length);
-            writer.Flush();
-            writer.Close();
+            try
+            {
+                writer.Write(this.Content, 0, this.Content.Length);
+                writer.Flush();
+            }
+            finally
+            {
+                writer.Close();
+            }
         }
     }
     public class Utils
@@ -100,11 +106,17 @@ namespace Core.SignServer.Common
                                            System.IO.FileMode.Open,
                                            System.IO.FileAccess.Read);
             System.IO.BinaryReader br = new System.IO.BinaryReader(fs);
-            long numBytes = new System.IO.FileInfo(fileName).Length;
-            // The cast limits files to int.MaxValue bytes; larger lengths overflow the count.
-            buff = br.ReadBytes((int)numBytes);
-            fs.Close();
-            br.Close();
+            try
+            {
+                long numBytes = new System.IO.FileInfo(fileName).Length;
+                // The cast limits files to int.MaxValue bytes; larger lengths overflow the count.
+                buff = br.ReadBytes((int)numBytes);
+            }
+            finally
+            {
+                fs.Close();
+                br.Close();
+            }
             return buff;
         }
     }

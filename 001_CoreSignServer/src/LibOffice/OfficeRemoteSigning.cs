@@ -90,11 +90,12 @@ namespace Core.SignServer.LibOffice
             var cacheItemPolicy = new CacheItemPolicy();
 
             // Sessions last 30 seconds; after that SignFile cannot find the entry and hashing must
-            // be run again.
+            // be run again. The package is closed when its entry leaves the cache.
             cacheItemPolicy.AbsoluteExpiration = DateTime.Now.AddSeconds(30);
-            // The cache is keyed by file path, so a second session on the same file while the
-            // first is still cached is not stored, because Add keeps the existing entry.
-            cache.Add(filePath, dic, cacheItemPolicy);
+            cacheItemPolicy.RemovedCallback = removed => ((Package)((Dictionary<string, object>)removed.CacheItem.Value)["package"]).Close();
+            // The cache is keyed by file path, so a second session on the same file replaces the
+            // first one's entry.
+            cache.Set(filePath, dic, cacheItemPolicy);
             var obj = new HashObject();
             obj.HashValue = Convert.ToBase64String(hashValue);
             obj.FilePath = filePath;
@@ -167,11 +168,17 @@ namespace Core.SignServer.LibOffice
                                            FileMode.Open,
                                            FileAccess.Read);
             BinaryReader br = new BinaryReader(fs);
-            long numBytes = new FileInfo(fileName).Length;
-            // The cast limits reading to files under 2 GB.
-            buff = br.ReadBytes((int)numBytes);
-            fs.Close();
-            br.Close();
+            try
+            {
+                long numBytes = new FileInfo(fileName).Length;
+                // The cast limits reading to files under 2 GB.
+                buff = br.ReadBytes((int)numBytes);
+            }
+            finally
+            {
+                fs.Close();
+                br.Close();
+            }
             return buff;
         }
     }

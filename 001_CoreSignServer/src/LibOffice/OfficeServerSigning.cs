@@ -38,15 +38,18 @@ namespace Core.SignServer.LibOffice
 
 
                 // Any digestAlg other than "sha-1" or "sha-256", including the default empty
-                // string, leaves the manifest hash algorithm empty in the template.
+                // string, leaves the manifest hash algorithm empty in the template and the
+                // manager's algorithm at its default.
                 string hashAlgorithm = "";
                 if (digestAlg == "sha-1")
                 {
                     hashAlgorithm = Utils.ManifestHashAlgorithmSha1;
+                    digitalSignatureManager.HashAlgorithm = Utils.ManifestHashAlgorithmSha1;
                 }
                 else if (digestAlg == "sha-256")
                 {
                     hashAlgorithm = Utils.ManifestHashAlgorithmSha256;
+                    digitalSignatureManager.HashAlgorithm = Utils.ManifestHashAlgorithmSha256;
                 }
 
                 // The object id set inside CreateOfficeObject must match the fragment in the
