@@ -266,8 +266,8 @@ namespace softoken_signing
         {
             const string section1 = "{\"nonce\":\"";
             const string section2 = "\",\"result\":\"";
-            const string section3 = "\"}";
-            string output = section1 + extensionNonce + section2 + result + "\",\"message\":\"" + msgdata + section3;
+            const string section3 = "}";
+            string output = section1 + extensionNonce + section2 + result + "\",\"message\":" + JsonConvert.ToString(msgdata) + section3;
 
             if (arguments.Length == 2)
             {
@@ -517,7 +517,7 @@ namespace softoken_signing
 
                 JArray jArray = new JArray();
                 string dateTime = "";
-                string timeNow = DateTime.Now.ToString("ddMMyyHHmmsszzz");
+                string timeNow = DateTime.Now.ToString("ddMMyyHHmmsszzz").Replace(":", "");
 
                 string nnTepTam =
                     Application.StartupPath +
@@ -755,7 +755,7 @@ namespace softoken_signing
 
                 JArray jArray = new JArray();
                 string dateTime = "";
-                string timeNow = DateTime.Now.ToString("ddMMyyHHmmsszzz");
+                string timeNow = DateTime.Now.ToString("ddMMyyHHmmsszzz").Replace(":", "");
 
                 string nnTepTam =
                     Application.StartupPath +
@@ -980,7 +980,7 @@ namespace softoken_signing
             try
             {
                 JArray jArray = new JArray();
-                string dateTimeFolder = DateTime.Now.ToString("ddMMyyHHmmsszzz");
+                string dateTimeFolder = DateTime.Now.ToString("ddMMyyHHmmsszzz").Replace(":", "");
                 foreach (JToken item in hashValue.Children())
                 {
                     XmlToKhai xmlToKhai = JsonConvert.DeserializeObject<XmlToKhai>(Encoding.UTF8.GetString(Convert.FromBase64String((string)item)));
@@ -1029,7 +1029,7 @@ namespace softoken_signing
                                 if (verifyCerRes.ToString().Equals("CRL"))
                                 {
                                     ErrorLog.WriteToErrorLog(IvanSign.fileLog, "Chứng thư của bạn bị thu hồi.Vui lòng thử lại với chứng thư khác!", "", "SUB", "");
-                                    OpenErrorStandardStreamOut("{\"message\":\"Chứng thư của bạn bị thu hồi.Vui lòng thử lại với chứng thư khác!\"}", "ERROR");
+                                    OpenErrorStandardStreamOut("Chứng thư của bạn bị thu hồi.Vui lòng thử lại với chứng thư khác!", "ERROR");
 
                                     return;
                                 }
@@ -1160,7 +1160,7 @@ namespace softoken_signing
             try
             {
                 JArray jArray = new JArray();
-                string dateTimeFolder = DateTime.Now.ToString("ddMMyyHHmmsszzz");
+                string dateTimeFolder = DateTime.Now.ToString("ddMMyyHHmmsszzz").Replace(":", "");
                 string docIdExt = string.Empty;
 
                 string nnTepTam = System.Windows.Forms.Application.StartupPath + "\\ToKhaiHoSoCungNhau " + DateTime.Now.ToString("dd-MM-yy") + "\\";
@@ -1328,6 +1328,7 @@ namespace softoken_signing
                                             PdfReader readerPdf = new PdfReader(filePDF);
                                             PdfSigner pdfSinger = new PdfSigner();
                                             int n = readerPdf.NumberOfPages;
+                                            readerPdf.Close();
                                             var si = new SignatureInfo();
                                             si.visibleX = 0;
                                             si.visibleY = 0;

@@ -30,10 +30,12 @@ namespace SoftokenSigning.Tests
             return JObject.Parse((string)reply["data"][0]);
         }
 
-        /// <summary>The newest saved dossier verifies, and so does the PDF inside it, signed on its last page.</summary>
+        /// <summary>The newest saved dossier has a name Windows accepts and verifies, and so does the PDF inside it, signed on its last page.</summary>
         private static void VerifySavedDossier(string pattern, X509Certificate2 cert)
         {
-            string dossier = File.ReadAllText(new DirectoryInfo(Bin).GetFiles(pattern, SearchOption.AllDirectories).OrderBy(f => f.LastWriteTimeUtc).Last().FullName);
+            FileInfo saved = new DirectoryInfo(Bin).GetFiles(pattern, SearchOption.AllDirectories).OrderBy(f => f.LastWriteTimeUtc).Last();
+            Assert.DoesNotContain(":", saved.Name);
+            string dossier = File.ReadAllText(saved.FullName);
             Assert.True(SoftokenSigningTests.VerifyXml(dossier, cert));
             string pdf = Regex.Match(dossier, @"<LoaiFile>pdf</LoaiFile>.*?<NoiDungFile>(.*?)</NoiDungFile>").Groups[1].Value;
             Assert.Equal(4, TestFiles.VerifySignedPdf(cert, Convert.FromBase64String(pdf)));
