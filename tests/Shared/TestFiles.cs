@@ -63,6 +63,8 @@ namespace Core.SignServer.Tests
             var cms = new CmsSignedData(new CmsProcessableByteArray(covered), contents);
             SignerInformation signer = cms.GetSignerInfos().GetSigners().Cast<SignerInformation>().Single();
             Assert.True(signer.Verify(new X509CertificateParser().ReadCertificate(cert.RawData)));
+            // The test certificates are signed with SHA-256, so no signature here falls back to SHA-1.
+            Assert.NotEqual("1.3.14.3.2.26", signer.DigestAlgOid);
             return int.Parse(Regex.Match(text, @"/FT\s*/Sig.*?/P\s+(\d+) 0 R", RegexOptions.Singleline).Groups[1].Value);
         }
     }

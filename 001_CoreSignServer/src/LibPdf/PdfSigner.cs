@@ -54,7 +54,7 @@ namespace Core.SignServer.LibPdf
         {
 
             var base64Cert = Convert.ToBase64String(cert.RawData);
-            var hashObj = CreateHash(sourcePath, base64Cert, sigInfo, signFieldName, signDate, companyName, "<hash-algorithm>");
+            var hashObj = CreateHash(sourcePath, base64Cert, sigInfo, signFieldName, signDate, companyName, null);
             // The cast throws when the certificate has no private key or the key is not RSA.
             var privateKey = ((RSACryptoServiceProvider)cert.PrivateKey);
             var hash = Convert.FromBase64String(hashObj.HashValue);
@@ -70,7 +70,7 @@ namespace Core.SignServer.LibPdf
             var base64Cert = Convert.ToBase64String(cert.RawData);
             // Passing an empty key makes CreateHash generate a fresh GUID, so concurrent calls do
             // not share temp files.
-            var hashObj = CreateHash(content, base64Cert, sigInfo, signFieldName, signDate, companyName, "<hash-algorithm>", "");
+            var hashObj = CreateHash(content, base64Cert, sigInfo, signFieldName, signDate, companyName, null, "");
             var privateKey = ((RSACryptoServiceProvider)cert.PrivateKey);
             var hash = Convert.FromBase64String(hashObj.HashValue);
             byte[] signedMessageBytes = privateKey.SignHash(hash, CryptoConfig.MapNameToOID(hashObj.HashAlgorithm));
