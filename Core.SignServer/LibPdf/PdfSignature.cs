@@ -62,14 +62,7 @@ namespace Core.SignServer.LibPdf
         private string hashAlgoName;
         private readonly string encAlgoName;
 
-        [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-        private HashAlgorithm _HashAlgo;
-
-        private HashAlgorithm HashAlgo
-        {
-            get { return _HashAlgo; }
-            set { _HashAlgo = value; }
-        }
+        private HashAlgorithm HashAlgo { get; set; }
 
         /// <summary>
         /// Initialise sig

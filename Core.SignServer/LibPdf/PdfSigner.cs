@@ -155,9 +155,8 @@ namespace Core.SignServer.LibPdf
             {
                 throw new Exception("input certificates is not valid!");
             }
-            var hashObj = new Dictionary<string, byte[]>();
             string hAlgName;
-            hashObj = sig.CreateHash(sourceContent, tempDestPath, signFieldName, cert,
+            var hashObj = sig.CreateHash(sourceContent, tempDestPath, signFieldName, cert,
                 sigInfo, signDate, companyName, out hAlgName);
 
             var obj = new HashObject();
@@ -178,7 +177,7 @@ namespace Core.SignServer.LibPdf
                     hashAlgorithmName = hAlgName,
                     signFieldName = signFieldName
                 };
-                var saveString = JsonConvert.SerializeObject(savedInfo);;
+                var saveString = JsonConvert.SerializeObject(savedInfo);
                 File.WriteAllText(savedfile, saveString);
 
 
