@@ -545,8 +545,7 @@ namespace softoken_signing
                     {
                         case Constant.TYPE_SIGN_XML:
                             {
-                                XmlToKhai xmlToKhai = new XmlToKhai();
-                                xmlToKhai = JsonConvert.DeserializeObject<XmlToKhai>(Encoding.UTF8.GetString(Convert.FromBase64String(arrayNodeForSign[1])));
+                                XmlToKhai xmlToKhai = JsonConvert.DeserializeObject<XmlToKhai>(Encoding.UTF8.GetString(Convert.FromBase64String(arrayNodeForSign[1])));
                                 string responseCalHTTPgetTKhai = RestSharpAPI.CallAPIUsingRestSharp(xmlToKhai.BaseUrl, xmlToKhai.Resource, xmlToKhai.Token, xmlToKhai.DuongDan, Method.POST);
                                 if (!string.IsNullOrEmpty(responseCalHTTPgetTKhai))
                                 {
@@ -582,8 +581,7 @@ namespace softoken_signing
                             {
                                 string strPDFPhamLuat = nnTepTam + string.Format("{0}_{1}_{2}.pdf", "KYTKHSCNA", timeNow, Guid.NewGuid().ToString());
 
-                                ChungTuDinhKem pdfToKhai = new ChungTuDinhKem();
-                                pdfToKhai = JsonConvert.DeserializeObject<ChungTuDinhKem>(Encoding.UTF8.GetString(Convert.FromBase64String(arrayNodeForSign[1])));
+                                ChungTuDinhKem pdfToKhai = JsonConvert.DeserializeObject<ChungTuDinhKem>(Encoding.UTF8.GetString(Convert.FromBase64String(arrayNodeForSign[1])));
 
                                 string responseCalHTTPgetTKhai = RestSharpAPI.CallAPIUsingRestSharp(pdfToKhai.BaseUrl, pdfToKhai.Resource, pdfToKhai.Token, pdfToKhai.DuongDan, Method.POST);
 
@@ -642,13 +640,12 @@ namespace softoken_signing
                         case Constant.TYPE_SIGN_EXCEL:
                             {
                                 string strDocPhamLuat = nnTepTam + string.Format("{0}_{1}_{2}.{3}", "KYTKHSCNA", timeNow, Guid.NewGuid().ToString(), arrayNodeForSign[0]);
-                                ChungTuDinhKem docToKhai = new ChungTuDinhKem();
-                                docToKhai = JsonConvert.DeserializeObject<ChungTuDinhKem>(Encoding.UTF8.GetString(Convert.FromBase64String(arrayNodeForSign[1])));
+                                ChungTuDinhKem docToKhai = JsonConvert.DeserializeObject<ChungTuDinhKem>(Encoding.UTF8.GetString(Convert.FromBase64String(arrayNodeForSign[1])));
                                 string responseCalHTTPgetTKhai = RestSharpAPI.CallAPIUsingRestSharp(docToKhai.BaseUrl, docToKhai.Resource, docToKhai.Token, docToKhai.DuongDan, Method.POST);
                                 if (!string.IsNullOrEmpty(responseCalHTTPgetTKhai))
                                 {
                                     File.WriteAllBytes(strDocPhamLuat, Convert.FromBase64String(responseCalHTTPgetTKhai));
-                                    bool signedOffice = OfficeSinger.SignOfficeDocument(strDocPhamLuat, certificate, DateTime.Now);
+                                    bool signedOffice = OfficeSigner.SignOfficeDocument(strDocPhamLuat, certificate, DateTime.Now);
                                     if (signedOffice)
                                     {
                                         if (File.Exists(strDocPhamLuat))
@@ -683,7 +680,7 @@ namespace softoken_signing
                             break;
                     }
 
-                    if (loaiFileKy.Equals(Constant.TYPE_INFO_XML_BA0_OT))
+                    if (loaiFileKy.Equals(Constant.TYPE_INFO_XML_TO_CHUC))
                     {
                         thongtinToChuc = JsonConvert.DeserializeObject<ThongTinToChuc>(Encoding.UTF8.GetString(Convert.FromBase64String(arrayNodeForSign[1])));
                     }
@@ -789,10 +786,7 @@ namespace softoken_signing
                         case Constant.TYPE_SIGN_XML:
                             try
                             {
-                                string nodeSign = string.Empty;
-
-                                XmlToKhai xmlToKhai = new XmlToKhai();
-                                xmlToKhai = JsonConvert.DeserializeObject<XmlToKhai>(Encoding.UTF8.GetString(Convert.FromBase64String(arrayNodeForSign[1])));
+                                XmlToKhai xmlToKhai = JsonConvert.DeserializeObject<XmlToKhai>(Encoding.UTF8.GetString(Convert.FromBase64String(arrayNodeForSign[1])));
 
                                 XmlDocument doc2 = new XmlDocument();
                                 doc2.PreserveWhitespace = false;
@@ -825,8 +819,7 @@ namespace softoken_signing
                             {
                                 string strPDFPhamLuat = nnTepTam + string.Format("{0}_{1}_{2}.pdf", "KYTKHSCNA", timeNow, Guid.NewGuid().ToString());
 
-                                ChungTuDinhKem pdfToKhai = new ChungTuDinhKem();
-                                pdfToKhai = JsonConvert.DeserializeObject<ChungTuDinhKem>(Encoding.UTF8.GetString(Convert.FromBase64String(arrayNodeForSign[1])));
+                                ChungTuDinhKem pdfToKhai = JsonConvert.DeserializeObject<ChungTuDinhKem>(Encoding.UTF8.GetString(Convert.FromBase64String(arrayNodeForSign[1])));
 
                                 string responseCalHTTPgetTKhai = RestSharpAPI.CallAPIUsingRestSharp(pdfToKhai.BaseUrl, pdfToKhai.Resource, pdfToKhai.Token, pdfToKhai.DuongDan, Method.POST);
 
@@ -1189,13 +1182,11 @@ namespace softoken_signing
                     switch (typeSign)
                     {
                         case Constant.TYPE_SIGN_JSON_XML:
-                            XmlToKhai xmlToKhai = new XmlToKhai();
-                            xmlToKhai = JsonConvert.DeserializeObject<XmlToKhai>(Encoding.UTF8.GetString(Convert.FromBase64String(arrayNodeForSign[1])));
+                            XmlToKhai xmlToKhai = JsonConvert.DeserializeObject<XmlToKhai>(Encoding.UTF8.GetString(Convert.FromBase64String(arrayNodeForSign[1])));
                             cloudCa = xmlToKhai.CloudCa;
                             break;
 
                         case Constant.TYPE_SIGN_XML:
-                            xmlToKhai = new XmlToKhai();
                             xmlToKhai = JsonConvert.DeserializeObject<XmlToKhai>(Encoding.UTF8.GetString(Convert.FromBase64String(arrayNodeForSign[1])));
                             string responseCalHTTPgetTKhai = RestSharpAPI.CallAPIUsingRestSharp(xmlToKhai.BaseUrl, xmlToKhai.Resource, xmlToKhai.Token, xmlToKhai.DuongDan, Method.POST);
                             if (!string.IsNullOrEmpty(responseCalHTTPgetTKhai))
@@ -1218,8 +1209,7 @@ namespace softoken_signing
                             break;
 
                         case Constant.TYPE_SIGN_PDF:
-                            ChungTuDinhKem pdfToKhai = new ChungTuDinhKem();
-                            pdfToKhai = JsonConvert.DeserializeObject<ChungTuDinhKem>(Encoding.UTF8.GetString(Convert.FromBase64String(arrayNodeForSign[1])));
+                            ChungTuDinhKem pdfToKhai = JsonConvert.DeserializeObject<ChungTuDinhKem>(Encoding.UTF8.GetString(Convert.FromBase64String(arrayNodeForSign[1])));
 
                             string responsePdf = RestSharpAPI.CallAPIUsingRestSharp(pdfToKhai.BaseUrl, pdfToKhai.Resource, pdfToKhai.Token, pdfToKhai.DuongDan, Method.POST);
                             if (!string.IsNullOrEmpty(responsePdf))
@@ -1246,7 +1236,7 @@ namespace softoken_signing
                             OpenErrorStandardStreamOut("Ky Doc Failed", "ERROR");
                             return;
 
-                        case Constant.TYPE_INFO_XML_BA0_OT:
+                        case Constant.TYPE_INFO_XML_TO_CHUC:
                             thongtinToChuc = JsonConvert.DeserializeObject<ThongTinToChuc>(Encoding.UTF8.GetString(Convert.FromBase64String(arrayNodeForSign[1])));
                             break;
                     }
@@ -1269,7 +1259,7 @@ namespace softoken_signing
                         {
                             string certCloudCa = credentialInfoResult.cert.certificates[0];
                             List<Document> lstDocument = new List<Document>();
-                            List<HashObject> lstHahObj = new List<HashObject>();
+                            List<HashObject> lstHashObj = new List<HashObject>();
                             X509Certificate cert = IvanSign.GetX509Cert(credentialInfoResult.cert.certificates[0]);
                             X509Certificate[] signerCerts = new X509Certificate[] { cert };
                             string locationSign = null;
@@ -1304,7 +1294,7 @@ namespace softoken_signing
                                                 document.document_id = docId;
                                                 document.document_name = item.TenFile;
                                                 lstDocument.Add(document);
-                                                lstHahObj.Add(hash);
+                                                lstHashObj.Add(hash);
                                             }
                                             else
                                             {
@@ -1326,7 +1316,6 @@ namespace softoken_signing
                                             string filePDF = nnTepTam + string.Format("{0}_{1}.pdf", docId, dateTimeFolder);
                                             File.WriteAllBytes(filePDF, Convert.FromBase64String(item.NoiDungFile));
                                             PdfReader readerPdf = new PdfReader(filePDF);
-                                            PdfSigner pdfSinger = new PdfSigner();
                                             int n = readerPdf.NumberOfPages;
                                             readerPdf.Close();
                                             var si = new SignatureInfo();
@@ -1344,7 +1333,7 @@ namespace softoken_signing
                                             document.document_id = docId;
                                             document.document_name = item.TenFile;
                                             lstDocument.Add(document);
-                                            lstHahObj.Add(hashObj);
+                                            lstHashObj.Add(hashObj);
                                         }
                                         catch (Exception ex)
                                         {
@@ -1377,7 +1366,7 @@ namespace softoken_signing
                                                 document.document_id = docId;
                                                 document.document_name = item.TenFile;
                                                 lstDocument.Add(document);
-                                                lstHahObj.Add(hashObj);
+                                                lstHashObj.Add(hashObj);
                                                 File.WriteAllText("size.txt", hashObj.HashValue.Length.ToString());
                                             }
                                             else
@@ -1408,7 +1397,7 @@ namespace softoken_signing
                                 credentialID = cloudCa.credentialID,
                                 numSignatures = lstDocument.Count,
                                 documents = lstDocument.ToArray(),
-                                hash = lstHahObj.Select(c => c.HashValue).ToArray()
+                                hash = lstHashObj.Select(c => c.HashValue).ToArray()
                             };
 
                             string responseCredentialAuthorize = RestSharpAPI.CallApiToCloudCa(urlCloudCa, Constant.METHOD_CLOUD_CA_AUTHORIZE, cloudCa.token, credentialAuthorizeRequest, Method.POST);
@@ -1424,7 +1413,7 @@ namespace softoken_signing
                                         credentialID = cloudCa.credentialID,
                                         SAD = credentialAuthorizeResult.SAD,
                                         documents = lstDocument.ToArray(),
-                                        hash = lstHahObj.Select(c => c.HashValue).ToArray(),
+                                        hash = lstHashObj.Select(c => c.HashValue).ToArray(),
                                         hashAlgo = CONST.OID_NIST_SHA256,
                                         signAlgo = CONST.OID_RSA_RSA
                                     };
@@ -1434,7 +1423,7 @@ namespace softoken_signing
                                         SignHashResult signHashResult = JsonConvert.DeserializeObject<SignHashResult>(responseCredentialSignHash);
                                         if (signHashResult != null)
                                         {
-                                            HashObject[] hashObjResult = lstHahObj.ToArray();
+                                            HashObject[] hashObjResult = lstHashObj.ToArray();
                                             int positionTKhai = 0;
                                             int positionDocument = 0;
                                             foreach (var item in lstFileToKhai)

@@ -21,7 +21,7 @@ namespace softoken_signing.Utils
         public const string TYPE_SIGN_WORD = "docx";
         public const string TYPE_SIGN_EXCEL = "xlsx";
         public const string TYPE_SIGN_JSON_XML = "json_xml";
-        public const string TYPE_INFO_XML_BA0_OT = "info_xml";
+        public const string TYPE_INFO_XML_TO_CHUC = "info_xml";
         public const string TYPE_INFO_JSON_DKLD_FULL = "info_dkld";
 
         public const string METHOD_CLOUD_CA_CERT_INFO = "credentials/info";

@@ -86,7 +86,7 @@ namespace softoken_signing.Utils
         }
     }
 
-    public class OfficeSinger
+    public class OfficeSigner
     {
         /// <summary>Checks the certificate against the document signing date, then signs the package in place.</summary>
         public static bool SignOfficeDocument(string path, X509Certificate2 certificate, DateTime date)
